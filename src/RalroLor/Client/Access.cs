@@ -144,7 +144,7 @@ internal sealed class AccessService : IDisposable
         if (File.Exists(sessionPath)) File.Delete(sessionPath);
     }
 
-    internal async Task Redeem(string code, CancellationToken ct)
+    internal async Task Redeem(string code, CancellationToken ct = default)
     {
         await gate.WaitAsync(ct);
         try { Save(await Request<AccessSession>("client/redeem", HttpMethod.Post, new { code = code.Trim(), deviceId = DeviceId, deviceName = Environment.MachineName }, null, ct)); }
@@ -161,7 +161,7 @@ internal sealed class AccessService : IDisposable
         catch (AccessException exception) when (exception.Status == 401) { Clear(); throw; }
     }
 
-    internal async Task<string> Token(CancellationToken ct)
+    internal async Task<string> Token(CancellationToken ct = default)
     {
         await gate.WaitAsync(ct);
         try
@@ -175,7 +175,7 @@ internal sealed class AccessService : IDisposable
         finally { gate.Release(); }
     }
 
-    internal async Task Validate(CancellationToken ct)
+    internal async Task Validate(CancellationToken ct = default)
     {
         await gate.WaitAsync(ct);
         try

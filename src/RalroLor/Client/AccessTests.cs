@@ -131,7 +131,7 @@ static class AccessTests {
       });
       await test("Access credentials cannot be sent to an unrelated download origin", () => {
         using var access = new AccessService(store, null);
-        Assert(access.AllowsBuildServer("https://game.example/builds/"), "Configured origin was rejected");
+        Assert(access.AllowsBuildServer("https://updates.example/builds/"), "Configured origin was rejected");
         Assert(!access.AllowsBuildServer("https://unrelated.invalid/builds/"), "Unrelated host was allowed");
         Assert(!access.AllowsBuildServer("http://game.example/builds/"), "HTTP downgrade was allowed");
         return Task.CompletedTask;

@@ -53,7 +53,7 @@ internal sealed class GameStore
     }
     internal bool UsingLocalPlayer { get { var v = Current(); return v is not null && string.Equals(Path.GetFullPath(Path.Combine(v.Value.Directory, PlayerName)), Path.GetFullPath(Path.Combine(Root, Config.LocalPlayer)), StringComparison.OrdinalIgnoreCase); } }
     internal static string Hash(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
-    internal static async Task<string> HashFile(string path, CancellationToken ct) { await using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, true); return Convert.ToHexString(await SHA256.HashDataAsync(input, ct)).ToLowerInvariant(); }
+    internal static async Task<string> HashFile(string path, CancellationToken ct) { using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, true); return Convert.ToHexString(await SHA256.HashDataAsync(input, ct)).ToLowerInvariant(); }
     internal static bool IsHash(string? hash) => hash is { Length: 64 } && hash.All(Uri.IsHexDigit);
     internal static GameManifest ParseManifest(byte[] bytes)
     {
@@ -101,7 +101,7 @@ internal sealed class GameStore
             }
             // Parts are joined in manifest order, and the whole archive hash is then checked
             // against the manifest, so a wrong part order cannot go unnoticed.
-            progress?.Report(new("Checking download…", .68)); await using (var output = new FileStream(archive, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, true)) foreach (var part in manifest.Parts) { await using var input = File.OpenRead(Target(downloads, part.Name)); await input.CopyToAsync(output, ct); }
+            progress?.Report(new("Checking download…", .68)); using (var output = new FileStream(archive, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, true)) foreach (var part in manifest.Parts) { using var input = File.OpenRead(Target(downloads, part.Name)); await input.CopyToAsync(output, ct); }
             if (await HashFile(archive, ct) != manifest.ArchiveSha256) throw new InvalidDataException("The game archive failed verification.");
             await Extract(manifest, archive, staging, progress, ct); ct.ThrowIfCancellationRequested();
             // An existing folder with the same id is left alone, and the new copy goes under a
@@ -122,7 +122,7 @@ internal sealed class GameStore
         // Symbolic-link entries, found by the Unix mode bits 0xA000, are rejected. CreateNew makes
         // the copy fail rather than overwrite an existing file. Each file is hashed after it is
         // written, and progress runs from 72 to 99%.
-        foreach (var e in archive.Entries) { ct.ThrowIfCancellationRequested(); if (!expected.TryGetValue(e.FullName, out var file) || !found.Add(e.FullName) || file.Size != e.Length || (e.ExternalAttributes >> 16 & 0xF000) == 0xA000) throw new InvalidDataException("Unexpected entry in the game archive."); var target = Target(stage, file.Path); Directory.CreateDirectory(Path.GetDirectoryName(target)!); await using (var input = e.Open()) await using (var output = new FileStream(target, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20, true)) await input.CopyToAsync(output, ct); if (await HashFile(target, ct) != file.Sha256) throw new InvalidDataException("Damaged game file: " + file.Path); done += file.Size; progress?.Report(new("Installing verified game files…", .72 + .27 * done / manifest.UnpackedBytes)); }
+        foreach (var e in archive.Entries) { ct.ThrowIfCancellationRequested(); if (!expected.TryGetValue(e.FullName, out var file) || !found.Add(e.FullName) || file.Size != e.Length || (e.ExternalAttributes >> 16 & 0xF000) == 0xA000) throw new InvalidDataException("Unexpected entry in the game archive."); var target = Target(stage, file.Path); Directory.CreateDirectory(Path.GetDirectoryName(target)!); using (var input = e.Open()) using (var output = new FileStream(target, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20, true)) await input.CopyToAsync(output, ct); if (await HashFile(target, ct) != file.Sha256) throw new InvalidDataException("Damaged game file: " + file.Path); done += file.Size; progress?.Report(new("Installing verified game files…", .72 + .27 * done / manifest.UnpackedBytes)); }
         // Every listed file must be present, so the archive cannot leave a file out.
         if (found.Count != expected.Count || !Ready(stage)) throw new InvalidDataException("The game package is incomplete.");
     }
