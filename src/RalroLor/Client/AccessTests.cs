@@ -17,9 +17,9 @@ static class AccessTests {
   /// expiring in the given minutes; refresh expiry is 30 days out.
   /// </summary>
   static AccessSession Session(int minutes = 15) {
-    var deviceId = new string('a', 64);
+    var accessToken = new string('a', 64);
     var refreshToken = new string('r', 64);
-    return new AccessSession(deviceId, refreshToken, DateTimeOffset.UtcNow.AddMinutes(minutes).ToUnixTimeSeconds(), DateTimeOffset.UtcNow.AddDays(30).ToUnixTimeSeconds(), "session-test", "Test patron");
+    return new AccessSession(accessToken, refreshToken, DateTimeOffset.UtcNow.AddMinutes(minutes).ToUnixTimeSeconds(), DateTimeOffset.UtcNow.AddDays(30).ToUnixTimeSeconds(), "session-test", "Test patron");
   }
 
   static void Assert(bool value, string message) {
