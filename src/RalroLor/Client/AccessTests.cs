@@ -75,11 +75,9 @@ static class AccessTests {
       await test("Refresh uses refresh bearer and rotates stored tokens", async () => {
         // Seeds a session expiring in 30 seconds so the next Token call is near expiry and goes to
         // the refresh route.
-        using (new AccessService(store, new Handler(_ => Task.FromResult(Json(Session(0)))))) {
-          var near = Session() with { ExpiresAt = DateTimeOffset.UtcNow.AddSeconds(30).ToUnixTimeSeconds() };
-          using var seeded = new AccessService(store, new Handler(_ => Task.FromResult(Json(near))));
-          await seeded.Redeem("DS-fixture");
-        }
+        var near = Session() with { ExpiresAt = DateTimeOffset.UtcNow.AddSeconds(30).ToUnixTimeSeconds() };
+        using var seeded = new AccessService(store, new Handler(_ => Task.FromResult(Json(near))));
+        await seeded.Redeem("DS-fixture");
         using var access = new AccessService(store, new Handler(async request => {
           Assert(request.RequestUri!.AbsolutePath.EndsWith("/client/refresh"), "Expected refresh route");
           Assert(request.Headers.Authorization?.Parameter == new string('r', 64), "Wrong refresh credential");
