@@ -55,6 +55,8 @@ internal sealed class GameStore
     internal static string Hash(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
     internal static async Task<string> HashFile(string path, CancellationToken ct) { using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, true); return Convert.ToHexString(await SHA256.HashDataAsync(input, ct)).ToLowerInvariant(); }
     internal static bool IsHash(string? hash) => hash is { Length: 64 } && hash.All(Uri.IsHexDigit);
+    /// <summary>Hex digests match without case, so a server may send them in upper case.</summary>
+    internal static bool SameHash(string? a, string? b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
     internal static GameManifest ParseManifest(byte[] bytes)
     {
         var m = JsonSerializer.Deserialize<GameManifest>(bytes, JsonFiles.Options) ?? throw new InvalidDataException("Empty release manifest.");
@@ -88,13 +90,13 @@ internal sealed class GameStore
                 ct.ThrowIfCancellationRequested(); var target = Target(downloads, part.Name);
                 // A part that is already on disk with the right size and hash is kept, so an
                 // interrupted update resumes instead of downloading again.
-                if (!(File.Exists(target) && new FileInfo(target).Length == part.Size && string.Equals(await HashFile(target, ct), part.Sha256, StringComparison.OrdinalIgnoreCase)))
+                if (!(File.Exists(target) && new FileInfo(target).Length == part.Size && SameHash(await HashFile(target, ct), part.Sha256)))
                 {
                     // The download writes to a .partial file and is moved into place only after it
                     // verifies, so a half-written part never passes the resume check above.
                     // Progress for this phase runs from 0 to 65%.
                     var temp = target + ".partial"; await download(part, temp, count => progress?.Report(new($"Downloading update · {(completed + count) / 1_048_576.0:F0} / {manifest.ArchiveBytes / 1_048_576.0:F0} MB", (double)(completed + count) / manifest.ArchiveBytes * .65)), ct);
-                    if (new FileInfo(temp).Length != part.Size || !string.Equals(await HashFile(temp, ct), part.Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("The download failed verification. Try Check updates again.");
+                    if (new FileInfo(temp).Length != part.Size || !SameHash(await HashFile(temp, ct), part.Sha256)) throw new InvalidDataException("The download failed verification. Try Check updates again.");
                     File.Move(temp, target, true);
                 }
                 completed += part.Size;
@@ -102,7 +104,7 @@ internal sealed class GameStore
             // Parts are joined in manifest order, and the whole archive hash is then checked
             // against the manifest, so a wrong part order cannot go unnoticed.
             progress?.Report(new("Checking download…", .68)); using (var output = new FileStream(archive, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20, true)) foreach (var part in manifest.Parts) { using var input = File.OpenRead(Target(downloads, part.Name)); await input.CopyToAsync(output, ct); }
-            if (!string.Equals(await HashFile(archive, ct), manifest.ArchiveSha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("The game archive failed verification.");
+            if (!SameHash(await HashFile(archive, ct), manifest.ArchiveSha256)) throw new InvalidDataException("The game archive failed verification.");
             await Extract(manifest, archive, staging, progress, ct); ct.ThrowIfCancellationRequested();
             // An existing folder with the same id is left alone, and the new copy goes under a
             // name with a random suffix.
@@ -122,7 +124,7 @@ internal sealed class GameStore
         // Symbolic-link entries, found by the Unix mode bits 0xA000, are rejected. CreateNew makes
         // the copy fail rather than overwrite an existing file. Each file is hashed after it is
         // written, and progress runs from 72 to 99%.
-        foreach (var e in archive.Entries) { ct.ThrowIfCancellationRequested(); if (!expected.TryGetValue(e.FullName, out var file) || !found.Add(e.FullName) || file.Size != e.Length || (e.ExternalAttributes >> 16 & 0xF000) == 0xA000) throw new InvalidDataException("Unexpected entry in the game archive."); var target = Target(stage, file.Path); Directory.CreateDirectory(Path.GetDirectoryName(target)!); using (var input = e.Open()) using (var output = new FileStream(target, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20, true)) await input.CopyToAsync(output, ct); if (!string.Equals(await HashFile(target, ct), file.Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Damaged game file: " + file.Path); done += file.Size; progress?.Report(new("Installing verified game files…", .72 + .27 * done / manifest.UnpackedBytes)); }
+        foreach (var e in archive.Entries) { ct.ThrowIfCancellationRequested(); if (!expected.TryGetValue(e.FullName, out var file) || !found.Add(e.FullName) || file.Size != e.Length || (e.ExternalAttributes >> 16 & 0xF000) == 0xA000) throw new InvalidDataException("Unexpected entry in the game archive."); var target = Target(stage, file.Path); Directory.CreateDirectory(Path.GetDirectoryName(target)!); using (var input = e.Open()) using (var output = new FileStream(target, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20, true)) await input.CopyToAsync(output, ct); if (!SameHash(await HashFile(target, ct), file.Sha256)) throw new InvalidDataException("Damaged game file: " + file.Path); done += file.Size; progress?.Report(new("Installing verified game files…", .72 + .27 * done / manifest.UnpackedBytes)); }
         // Every listed file must be present, so the archive cannot leave a file out.
         if (found.Count != expected.Count || !Ready(stage)) throw new InvalidDataException("The game package is incomplete.");
     }
